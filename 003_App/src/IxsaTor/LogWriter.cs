@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+
+namespace IxsaTor
+{
+    public class LogWriter
+    {
+        private string m_exePath = string.Empty;
+        public LogWriter(string exePath)
+        {
+            m_exePath = exePath;
+        }
+        public void LogWrite(string logMessage)
+        {
+            try
+            {
+                // Integer division gives a week index from 0 to 52; DayOfYear 1 to 6 maps to 0,
+                // day 365 maps to 52, and day 366 also maps to 52.
+                int WeeknofThanYeari = DateTime.Now.DayOfYear / 7;
+                int yeari = DateTime.Now.Year;
+
+                // The file is opened and closed on every call, so separate calls never hold the
+                // file open between them.
+                using (StreamWriter w = File.AppendText(m_exePath + "\\" + String.Format("IxsaTor{0}_{1}.txt", yeari, WeeknofThanYeari)))
+                {
+                    Log(logMessage, w);
+                }
+            }
+            catch (Exception ex)
+            {
+            }
+        }
+        public void LogUpdateWrite(string logMessage)
+        {
+            try
+            {
+                int WeeknofThanYeari = DateTime.Now.DayOfYear / 7;
+                int yeari = DateTime.Now.Year;
+
+                using (StreamWriter w = File.AppendText(m_exePath + "\\" + String.Format("Update{0}_{1}.txt", yeari, WeeknofThanYeari)))
+                {
+                    Log(logMessage, w);
+                }
+            }
+            catch (Exception ex)
+            {
+            }
+        }
+        public void Log(string logMessage, TextWriter txtWriter)
+        {
+            try
+            {
+                // Each line is prefixed with local time in the current culture's default format.
+                txtWriter.WriteLine("{0}: {1}", DateTime.Now.ToString(), logMessage);
+            }
+            catch (Exception ex)
+            {
+            }
+        }
+    }
+}
