@@ -1,12 +1,3 @@
-using WelveTra.actions;
-using WelveTra.actions_network;
-using WelveTra.control;
-using WelveTra.servers;
-using WelveTra.servers_test;
-using WelveTra.servers_test_helper_process;
-using WelveTra.storage;
-using WelveTra.utils;
-using WelveTra.V2ray;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -19,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Media.Animation;
-using static WelveTra.storage.AppSetttings;
 namespace WelveTra {
     public partial class MainWindow {
         /// <summary>

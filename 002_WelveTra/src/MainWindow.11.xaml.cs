@@ -1,8 +1,3 @@
-using WelveTra.API;
-using WelveTra.AutoUpdater;
-using WelveTra.Encryption;
-using WelveTra.Helpers;
-using WelveTra.TwoFactorAuthentication;
 using System;
 using System.IO.Pipes;
 using System.Net.Sockets;
@@ -13,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media.Animation;
-using static WelveTra.API.ReferralFormat;
 
 namespace WelveTra
 {

@@ -1,8 +1,6 @@
 using System.Windows;
 using System;
 using System.Windows.Controls;
-using WPFTaskbarNotification;
-using WelveTra.Properties;
 using System.Windows.Forms;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;

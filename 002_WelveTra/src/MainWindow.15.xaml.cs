@@ -1,7 +1,3 @@
-using WelveTra.Models;
-using WelveTra.Pages;
-using WelveTra.Properties;
-using WelveTra.Services;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;

@@ -9,7 +9,6 @@ using System.IO.Pipes;
 using Microsoft.Win32;
 using System.Linq;
 using System.Net.NetworkInformation;
-using WelveTra.Properties;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Net.Http;
@@ -19,8 +18,6 @@ using System.Windows.Media.Animation;
 using System.Security.AccessControl;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
-using WelveTra.Enums;
-using WelveTra.Utils;
 
 namespace WelveTra
 {

@@ -69,7 +69,7 @@ namespace WelveTra
                                          auto_connect_on_startup,
                                          display_desktop_notifications,
                                          stealth_mode,
-                                         get_fresh_servers, dark_layout, hostname, ip_address, protocol, port, wp_pubkey, ipv6_prefix, vpn_protocol, backup_vpn_protocol, text_displayed, infoVersion);
+                                         get_fresh_servers, dark_layout, hostname, ip_address, protocol, port, wp_pubkey, ipv6_prefix, vpn_protocol, backup_vpn_protocol, text_displayed, infoVersion, exited);
                 rd.PersistToStorage();
             }
         }
@@ -90,7 +90,7 @@ namespace WelveTra
                                          auto_connect_on_startup,
                                          display_desktop_notifications,
                                          stealth_mode,
-                                         get_fresh_servers, dark_layout, hostname, ip_address, protocol, port, wp_pubkey, ipv6_prefix, vpn_protocol, backup_protocol, text_displayed, infoVersion);
+                                         get_fresh_servers, dark_layout, hostname, ip_address, protocol, port, wp_pubkey, ipv6_prefix, vpn_protocol, backup_protocol, text_displayed, infoVersion, exited);
                 rd.PersistToStorage();
             }
         }
@@ -120,7 +120,7 @@ namespace WelveTra
                                          auto_connect_on_startup,
                                          display_desktop_notifications,
                                          stealth_mode,
-                                         get_fresh_servers, dark_layout, hostname, ip_address, protocol, port, wp_pubkey, ipv6_prefix, vpn_protocol, backup_vpn_protocol, text_displayed, infoVersion);
+                                         get_fresh_servers, dark_layout, hostname, ip_address, protocol, port, wp_pubkey, ipv6_prefix, vpn_protocol, backup_vpn_protocol, text_displayed, infoVersion, exited);
 
                 rd.PersistToStorage();
             }
@@ -170,10 +170,9 @@ namespace WelveTra
 
                     else
                     {
-                        // With no selection, the first server in the user's country is chosen,
-                        // falling back to the first item. The list is cast to Server here but read
-                        // back as Location below.
-                        var ix = LocationCB.Items.Cast<Server>().ToList().FindIndex(x => x.country == this.country_code);
+                        // With no selection, the first location in the user's country is chosen,
+                        // falling back to the first item.
+                        var ix = LocationCB.Items.Cast<Location>().ToList().FindIndex(x => x.Country == this.country_code);
                         if (ix >= 0)
                             LocationCB.SelectedIndex = ix;
                         else
@@ -291,7 +290,7 @@ namespace WelveTra
 
                     else
                     {
-                        var ix = LocationCB.Items.Cast<Server>().ToList().FindIndex(x => x.country == this.country_code);
+                        var ix = LocationCB.Items.Cast<Location>().ToList().FindIndex(x => x.Country == this.country_code);
                         if (ix >= 0)
                             LocationCB.SelectedIndex = ix;
                         else
@@ -707,8 +706,7 @@ namespace WelveTra
         {
             if (_shown)
             {
-                var prompt = new ErrorWindow(caption);
-                prompt.SetText(message);
+                var prompt = new CustomInfoWindow(caption, message);
                 prompt.Owner = this;
                 prompt.WindowStartupLocation = WindowStartupLocation.CenterOwner;
                 prompt.WindowState = WindowState.Normal;

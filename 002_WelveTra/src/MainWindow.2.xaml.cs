@@ -1,4 +1,3 @@
-using WelveTra.VPNService;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
@@ -14,7 +13,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using static WelveTra.VPNService.VPNService;
 
 
 
@@ -398,7 +396,7 @@ namespace WelveTra
         {
             if (StealthToolTip != null)
             {
-                StealthToolTip.PlacementTarget = StealthModePan; 
+                StealthToolTip.PlacementTarget = StealthModePanel; 
                 StealthToolTip.IsOpen = true;
 
                 // A new timer is made on every click. Each one closes the tooltip 5 seconds after
@@ -422,7 +420,7 @@ namespace WelveTra
         {
             if (StealthToolTip != null)
             {
-                StealthToolTip.PlacementTarget = StealthModePan;
+                StealthToolTip.PlacementTarget = StealthModePanel;
                 StealthToolTip.IsOpen = true;
 
                 var timer = new System.Windows.Threading.DispatcherTimer();

@@ -1,4 +1,3 @@
-using WelveTra.Properties;
 using System;
 using System.Collections.Generic;
 using System.IO.Pipes;
@@ -8,12 +7,10 @@ using System.Security.Principal;
 using System.Text;
 using System.Xml.Serialization;
 using Microsoft.Win32;
-using static WelveTra.ClientAPI;
 using System.Windows.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using WelveTra.UserControls;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -221,10 +218,10 @@ namespace WelveTra
                 else
                 {
                     //select first item with current country code
-                    List<Server> items = LocationCB.Items.Cast<Server>().ToList();
-                    // With nothing selected, the first server matching country_code is picked, or
-                    // index 0 when none matches.
-                    int index = items.FindIndex(x => x.country == country_code);
+                    List<Location> items = LocationCB.Items.Cast<Location>().ToList();
+                    // With nothing selected, the first location matching country_code is picked,
+                    // or index 0 when none matches.
+                    int index = items.FindIndex(x => x.Country == country_code);
                     LocationCB.SelectedIndex  = index >= 0 ? index:0;
                     location = LocationCB.SelectedItem as Location;
                     hostname = location.HostName;
@@ -236,12 +233,11 @@ namespace WelveTra
                     ip_address = server.ip;
                     this.hostname = server.hostname;
                     wp_pubkey = server.wg_public;
-                    // port receives the transport name and protocol receives tcp_port1;
-                    // SaveDataChanges takes them in that order.
-                    port = "tcp"; //default to tcp
-                    this.protocol = server.tcp_port1;
+                    // As on connect, protocol is the transport name and port is tcp_port1.
+                    port = server.tcp_port1;
+                    this.protocol = "tcp"; //default to tcp
                     ipv6_prefix = server.ipv6_prefix;
-                    SaveDataChanges(hostname, ip_address, protocol, wp_pubkey, ipv6_prefix, port: port, vpn_protocol: vpn_protocol);
+                    SaveDataChanges(hostname, ip_address, protocol, wp_pubkey, ipv6_prefix, port, vpn_protocol);
                 }
             }
         }
@@ -326,7 +322,7 @@ namespace WelveTra
                         ReadServersFile(0);
                         break;
                 }
-                SaveDataChanges(hostname, ip_address, protocol, wp_pubkey, ipv6_prefix, port: "tcp", vpn_protocol: vpn_protocol);
+                SaveDataChanges(hostname, ip_address, protocol, wp_pubkey, ipv6_prefix, port, vpn_protocol);
             }
             else
             {
@@ -338,7 +334,7 @@ namespace WelveTra
             // The backup protocol is stored as the raw list index, with no mapping like the
             // default protocol gets.
             backup_vpn_protocol = BackupVPNCB.SelectedIndex.ToString();
-            SaveDataChanges(vpn_protocol: vpn_protocol, backup_vpn_protocol: backup_vpn_protocol);
+            SaveDataChanges(vpn_protocol, backup_vpn_protocol, protocol);
         }
 
         public override void OnApplyTemplate()

@@ -1,6 +1,3 @@
-using DPVPNClient;
-using DPVPNProtocol;
-using DSEProtocol;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;

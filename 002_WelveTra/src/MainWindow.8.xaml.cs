@@ -32,8 +32,6 @@ using ContextMenu = System.Windows.Controls.ContextMenu;
 using MenuItem = System.Windows.Controls.MenuItem;
 using ComboBox = System.Windows.Controls.ComboBox;
 using ListView = System.Windows.Controls.ListView;
-using User = WelveTra.User;
-using Microsoft.Xaml.Behaviors.Core;
 using System.Text.Encodings.Web;
 using static System.Convert;
 using static System.Net.WebRequestMethods;

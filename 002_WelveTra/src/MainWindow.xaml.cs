@@ -25,6 +25,7 @@ using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using Clipboard = System.Windows.Clipboard;
 using DataObject = System.Windows.DataObject;
 using System.Threading;
+using IxsaTor;
 
 namespace WelveTra
 {

@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Newtonsoft.Json;
-using Microsoft.Xaml.Behaviors.Layout;
 namespace WelveTra
 {
     /// <summary>

@@ -46,6 +46,22 @@ namespace IxsaTor
             {
             }
         }
+        public void LogSpeedTeWrite(string logMessage)
+        {
+            try
+            {
+                int WeeknofThanYeari = DateTime.Now.DayOfYear / 7;
+                int yeari = DateTime.Now.Year;
+
+                using (StreamWriter w = File.AppendText(m_exePath + "\\" + String.Format("SpeedTest{0}_{1}.txt", yeari, WeeknofThanYeari)))
+                {
+                    Log(logMessage, w);
+                }
+            }
+            catch (Exception ex)
+            {
+            }
+        }
         public void Log(string logMessage, TextWriter txtWriter)
         {
             try

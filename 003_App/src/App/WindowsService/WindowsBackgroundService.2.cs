@@ -17,7 +17,7 @@ public sealed partial class WindowsBackgroundService : BackgroundService
     { 
         int Command_complete_resp_timeout = 15;
         bool internet_lost = false;
-        _logger.LogInformation("WelveTra Service Start");
+        logger.LogInformation("WelveTra Service Start");
         Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
         Directory.CreateDirectory(logFilePath);
         log = new IxsaTor.LogWriter(logFilePath);
@@ -28,18 +28,18 @@ public sealed partial class WindowsBackgroundService : BackgroundService
             monitor.StatusChanged += (sender, e) =>
             {
                 log.LogWrite("Internet connectivity changed");
-                if (e.IsConnected)
-                    _backgroundServiceLifetime.Log("Internet available");
+                if (e.HasInternet)
+                    log.LogWrite("Internet available");
                 else
                 {
-                    _backgroundServiceLifetime.Log("Internet unavailable");
+                    log.LogWrite("Internet unavailable");
                     internet_lost = true;
                     StopOpenVPN();
                 }
             };
             callback = CallbackHandler; // to prevent garbage collection
             int ret_code = InitOVSCore(callback);
-            _logger.LogInformation("InitOVSCore complete");
+            logger.LogInformation("InitOVSCore complete");
             log.LogWrite($"WelveTra Service init command sent");
             Thread.Sleep(1000);
             CmdProc(@"{""cmd"": 9, ""data"": {""api_domain"": ""api.service.example"", ""csid"": ""YOUR_CSID""}}");
@@ -240,7 +240,7 @@ public sealed partial class WindowsBackgroundService : BackgroundService
                                     continue;
                                 }
                                 CmdProc(message);
-                                _logger.LogInformation("Waiting for command processing");
+                                logger.LogInformation("Waiting for command processing");
                                 string data = "";
                                 bool timed_out = true;
                                 int sent_time = 0;
@@ -261,7 +261,7 @@ public sealed partial class WindowsBackgroundService : BackgroundService
 
                                     string cmdProcResult = queue.Dequeue();
                                     dynamic cmd_config = JsonConvert.DeserializeObject(cmdProcResult);
-                                    _logger.LogInformation(cmdProcResult);
+                                    logger.LogInformation(cmdProcResult);
                                     if (cmd_config["code"] == 24)
                                         log.LogWrite("Command result:Received server list");
                                     else
@@ -324,7 +324,7 @@ public sealed partial class WindowsBackgroundService : BackgroundService
 
                                     string item_data = queue.Dequeue();
 
-                                    _logger.LogInformation(item_data);
+                                    logger.LogInformation(item_data);
                                     if (data != "")
                                     {
                                         data = data + "||" + item_data;

@@ -23,7 +23,6 @@ public sealed partial class WindowsBackgroundService : BackgroundService
     public static NamedPipeServerStream? pipeServerShutdown = null;
     public static NamedPipeServerStream? pipeServer = null;
     public static String ExePath = "C:\\Program Files\\TelteRia\\VPN";
-    public static IxsaTorWorker? worker = null;
 
     public string subVerifyFileFullPath = "";
 
@@ -33,35 +32,14 @@ public sealed partial class WindowsBackgroundService : BackgroundService
     private delegate void CallbackAction(string value);
 
     /// <summary>
-    /// Overriding StartAsync without calling the base means the host never calls ExecuteAsync
-    /// through it; returning a completed task lets the host finish starting at once.
-    /// </summary>
-    public override Task StartAsync(CancellationToken cancellationToken)
-    {
-        return Task.CompletedTask;
-    }
-
-    /// <summary>
-    /// Only logs; it does not cancel or await the work started in ExecuteAsync, so stopping relies
-    /// on the token passed to RunTasks.
+    /// Cancels the token passed to ExecuteAsync, which then shuts the engine down.
     /// </summary>
     public override async Task StopAsync(CancellationToken cancellationToken)
     {
 
-        LogWrite("stopping telteriaSVC OnStop ");
-        LogWrite("completed telteriaSVC OnStop ");
-
-    }
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-    {
-        LogWrite("starting telteriaSVC ExecuteAsync");
-        Window? win = new Window();
-
-        //write out the version for verification
-        LogUpdateWrite("Version: " + win.GetType().Assembly.GetName().Version);
-        // Wait blocks this thread until RunTasks ends, so ExecuteAsync returns only after
-        // stoppingToken is honoured or the tasks finish.
-        win.RunTasks(stoppingToken).Wait();
+        log?.LogWrite("stopping telteriaSVC OnStop ");
+        await base.StopAsync(cancellationToken);
+        log?.LogWrite("completed telteriaSVC OnStop ");
 
     }
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
