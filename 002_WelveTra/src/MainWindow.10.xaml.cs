@@ -37,8 +37,8 @@ namespace WelveTra {
                         foreach (var line in strings) {
                             dynamic obj = JsonConvert.DeserializeObject(line);
                             if (obj != null
-                                    && obj["code"] == 5
-                                    && obj["code"] == 7) {
+                                    && (obj["code"] == 5
+                                    || obj["code"] == 7)) {
 
                                 log.LogWrite("Disconnected");
 
@@ -53,8 +53,8 @@ namespace WelveTra {
                     } else {
                         dynamic obj = JsonConvert.DeserializeObject(resp);
                         if( obj != null
-                            && obj["code"] == 5
-                            && obj["code"] == 7) {
+                            && (obj["code"] == 5
+                            || obj["code"] == 7)) {
 
                             log.LogWrite("Disconnected");
 

@@ -347,6 +347,7 @@ namespace WelveTra
             KeyBox1.BorderBrush = (Brush)this.FindResource("FieldColorBorderBrush2");
             KeyBox2.BorderBrush = (Brush)this.FindResource("FieldColorBorderBrush2");
             WrongLicenseKeyPanel.Visibility = Visibility.Visible;
+            loginErrorTimer.Start();
         }
 
         // show login fields

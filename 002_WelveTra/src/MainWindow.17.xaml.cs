@@ -425,6 +425,7 @@ namespace WelveTra
                                 App.notifyTrayIcon.ShowBalloonTip(2000, "TelteRia VPN", "Connected to VPN", ToolTipIcon.Info);
 
                 StartPolling(status_cmd, 5);
+                StartConnectionMonitor();
 
             });
 

@@ -269,6 +269,7 @@ namespace WelveTra
                 // an index into the backup combo box.
                 backup_vpn_protocol = string.IsNullOrEmpty(regObj.backup_vpn_protocol) ? "0" : regObj.backup_vpn_protocol;
                 country_code = regObj.CountryCode;
+                text_displayed = regObj.text_displayed;
 
                 if (activated)
                 {
