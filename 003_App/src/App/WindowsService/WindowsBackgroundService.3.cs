@@ -32,14 +32,13 @@ public sealed partial class WindowsBackgroundService : BackgroundService
     private delegate void CallbackAction(string value);
 
     /// <summary>
-    /// Cancels the token passed to ExecuteAsync, which then shuts the engine down.
+    /// Only logs; it does not cancel or await the work started in ExecuteAsync.
     /// </summary>
     public override async Task StopAsync(CancellationToken cancellationToken)
     {
 
-        log?.LogWrite("stopping telteriaSVC OnStop ");
-        await base.StopAsync(cancellationToken);
-        log?.LogWrite("completed telteriaSVC OnStop ");
+        log.LogWrite("stopping telteriaSVC OnStop ");
+        log.LogWrite("completed telteriaSVC OnStop ");
 
     }
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
