@@ -29,7 +29,10 @@ public sealed partial class WindowsBackgroundService : BackgroundService
             {
                 log.LogWrite("Internet connectivity changed");
                 if (e.HasInternet)
+                {
                     log.LogWrite("Internet available");
+                    internet_lost = false;
+                }
                 else
                 {
                     log.LogWrite("Internet unavailable");
@@ -107,7 +110,7 @@ public sealed partial class WindowsBackgroundService : BackgroundService
                                 0, 0,
                                 pipeSecurity))
                             {
-                                pipeServer.WaitForConnection();
+                                await pipeServer.WaitForConnectionAsync(stoppingToken);
                                 byte[] buffer = ReadMessage(pipeServer);
                                 string message = Encoding.UTF8.GetString(buffer);
                                 dynamic? file_config = JsonConvert.DeserializeObject(message);
@@ -340,7 +343,7 @@ public sealed partial class WindowsBackgroundService : BackgroundService
                             }
                             await Task.Delay(TimeSpan.FromSeconds(1), stoppingToken);
                         }
-                        catch (TaskCanceledException)
+                        catch (OperationCanceledException)
                         {
 
                         }

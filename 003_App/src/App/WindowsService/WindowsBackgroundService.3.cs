@@ -32,12 +32,13 @@ public sealed partial class WindowsBackgroundService : BackgroundService
     private delegate void CallbackAction(string value);
 
     /// <summary>
-    /// Only logs; it does not cancel or await the work started in ExecuteAsync.
+    /// Logs, then cancels the work started in ExecuteAsync and waits for its shutdown path.
     /// </summary>
     public override async Task StopAsync(CancellationToken cancellationToken)
     {
 
         log.LogWrite("stopping telteriaSVC OnStop ");
+        await base.StopAsync(cancellationToken);
         log.LogWrite("completed telteriaSVC OnStop ");
 
     }
