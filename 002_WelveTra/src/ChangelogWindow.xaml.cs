@@ -7,7 +7,7 @@ namespace WelveTra
         public ChangelogWindow(string version, string infoVersion)
         {
             InitializeComponent();
-            ChangelogText.Text = $"You are now updated to version: {version}\n\n" +
+            ChangelogText.Text = $"You are now updated to version: {infoVersion}\n\n" +
                                $"Changes:\n\n" +
                                $"1. Performance improvements\n" +
                                $"2. Bug fixes\n" +

@@ -17,8 +17,9 @@ namespace WelveTra
     {
         /// <summary>
         /// Blocks the caller until the pipe exchange finishes. Running the async method on a pool
-        /// thread keeps its awaits off the UI thread, so the Dispatcher call inside can still run
-        /// while the caller waits on Result.
+        /// thread keeps its awaits off the UI thread. A failure queues the timeout error on the
+        /// Dispatcher without waiting for it, so a caller on the UI thread waiting on Result is
+        /// not deadlocked; the error shows once the UI thread is free.
         /// </summary>
         public bool SendGetServersCommand(string command)
         {
@@ -48,10 +49,10 @@ namespace WelveTra
             {
                 // Any failure, not only a connect timeout, shows the timeout error on the UI
                 // thread.
-                await Dispatcher.InvokeAsync(() =>
+                Dispatcher.BeginInvoke(new Action(() =>
                 {
                     ShowTimeoutError();
-                });
+                }));
             }
             return _conn;
         }

@@ -62,8 +62,8 @@ namespace WelveTra
                     pipe.Write(buffer, 0, buffer.Length);
 
                     // The read runs on the thread pool so the UI thread is not blocked while
-                    // waiting; the await resumes on the UI context, so the text boxes can be set
-                    // afterwards.
+                    // waiting. Callers start this method through Task.Run, so the await resumes on
+                    // a pool thread and the text boxes are set through the dispatcher.
                     byte[] resp = await Task.Run(() => ReadMessage(pipe));
                     string response = Encoding.UTF8.GetString(resp);
 
@@ -94,8 +94,11 @@ namespace WelveTra
                             {
                                 log.LogWrite("Logout successful: " + respObj);
                                 LogoutSuccess = true;
-                                DownloadSpeed.Text = "0 Mbps";
-                                UploadSpeed.Text = "0 Mbps";
+                                Dispatcher.Invoke(() =>
+                                {
+                                    DownloadSpeed.Text = "0 Mbps";
+                                    UploadSpeed.Text = "0 Mbps";
+                                });
                                 break;
                             }
 

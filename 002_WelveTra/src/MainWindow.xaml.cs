@@ -86,6 +86,8 @@ namespace WelveTra
 
         private string infoVersion = Assembly.GetExecutingAssembly()?.GetName().Version.ToString();
 
+        private string saved_version = string.Empty;
+
         private int timeout = 12000;
 
         private string license_key = string.Empty;
@@ -270,6 +272,7 @@ namespace WelveTra
                 backup_vpn_protocol = string.IsNullOrEmpty(regObj.backup_vpn_protocol) ? "0" : regObj.backup_vpn_protocol;
                 country_code = regObj.CountryCode;
                 text_displayed = regObj.text_displayed;
+                saved_version = regObj.version;
 
                 if (activated)
                 {
@@ -682,7 +685,6 @@ namespace WelveTra
                     // Unlike the constructor, this read does not default an empty backup protocol
                     // to "0".
                     backup_vpn_protocol = reg.RegistrationObject.backup_vpn_protocol;
-                    string saved_version = reg.RegistrationObject.version;
 
                     if (saved_version != infoVersion.ToString())
                     {
