@@ -12,6 +12,18 @@ namespace IxsaTor
         }
         public void LogWrite(string logMessage)
         {
+            LogWeekWrite("IxsaTor", logMessage);
+        }
+        public void LogUpdateWrite(string logMessage)
+        {
+            LogWeekWrite("Update", logMessage);
+        }
+        public void LogSpeedTeWrite(string logMessage)
+        {
+            LogWeekWrite("SpeedTest", logMessage);
+        }
+        private void LogWeekWrite(string filePrefix, string logMessage)
+        {
             try
             {
                 // Integer division gives a week index from 0 to 52; DayOfYear 1 to 6 maps to 0,
@@ -21,39 +33,7 @@ namespace IxsaTor
 
                 // The file is opened and closed on every call, so separate calls never hold the
                 // file open between them.
-                using (StreamWriter w = File.AppendText(m_exePath + "\\" + String.Format("IxsaTor{0}_{1}.txt", yeari, WeeknofThanYeari)))
-                {
-                    Log(logMessage, w);
-                }
-            }
-            catch (Exception ex)
-            {
-            }
-        }
-        public void LogUpdateWrite(string logMessage)
-        {
-            try
-            {
-                int WeeknofThanYeari = DateTime.Now.DayOfYear / 7;
-                int yeari = DateTime.Now.Year;
-
-                using (StreamWriter w = File.AppendText(m_exePath + "\\" + String.Format("Update{0}_{1}.txt", yeari, WeeknofThanYeari)))
-                {
-                    Log(logMessage, w);
-                }
-            }
-            catch (Exception ex)
-            {
-            }
-        }
-        public void LogSpeedTeWrite(string logMessage)
-        {
-            try
-            {
-                int WeeknofThanYeari = DateTime.Now.DayOfYear / 7;
-                int yeari = DateTime.Now.Year;
-
-                using (StreamWriter w = File.AppendText(m_exePath + "\\" + String.Format("SpeedTest{0}_{1}.txt", yeari, WeeknofThanYeari)))
+                using (StreamWriter w = File.AppendText(m_exePath + "\\" + String.Format("{0}{1}_{2}.txt", filePrefix, yeari, WeeknofThanYeari)))
                 {
                     Log(logMessage, w);
                 }
