@@ -20,11 +20,9 @@ namespace NetworkMonitor
         /// </summary>
         public InternetConnectivityMonitor()
         {
-            // The handler is attached before the first status is raised, so a change that lands
-            // during setup is still reported.
+            // No one can have subscribed to StatusChanged yet, so the caller raises the initial
+            // status with RaiseCurrentStatus once it has.
             NetworkInformation.NetworkStatusChanged += OnNetworkStatusChanged;
-            // Raise initial status
-            RaiseCurrentStatus();
         }
 
         /// <summary>
@@ -36,7 +34,7 @@ namespace NetworkMonitor
             RaiseCurrentStatus();
         }
 
-        private void RaiseCurrentStatus()
+        public void RaiseCurrentStatus()
         {
             var status = GetCurrentInternetStatus();
             StatusChanged?.Invoke(this, new InternetStatusEventArgs(status));

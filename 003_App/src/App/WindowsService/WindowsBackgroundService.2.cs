@@ -78,6 +78,9 @@ public sealed partial class WindowsBackgroundService : BackgroundService
             if (string.IsNullOrEmpty(init_resp))
                 init_resp = "{\"cmd\":0,\"err\":-1}";
             log.LogWrite($"Init command Response: {init_resp}");
+            // Raise initial status once the engine is up, so that it is stopped if there is no
+            // internet at start.
+            monitor.RaiseCurrentStatus();
 
             bool Extend_CmdProcess = false;
             string LastUpdateUrl = string.Empty;
@@ -347,6 +350,11 @@ public sealed partial class WindowsBackgroundService : BackgroundService
                         {
 
                         }
+                        catch (JsonException ex)
+                        {
+                            // A message that is not JSON is dropped, and the service goes on.
+                            log.LogWrite($"Error:{ex.Message}");
+                        }
                     }
                     log.LogWrite("TelteRia VPN Service shutdown");
                     CmdProc(@"{""cmd"":38}");
@@ -359,7 +367,8 @@ public sealed partial class WindowsBackgroundService : BackgroundService
 
                     DeleteVPNConnection();
 
-                    Environment.Exit(1);
+                    // A stop ends here, and the host ends the process with a success code.
+                    return;
                 }
                 catch (TaskCanceledException)
                 {
