@@ -29,6 +29,34 @@ public class ClientTests
         // Plain text takes only strings and string builders.
         Assert.Equal(0, SerializationHelper.Serialize(42, SerializationType.PlainText, Utf8).Length);
         Assert.Null(SerializationHelper.DeSerialize(new MemoryStream(), SerializationType.Binary, Utf8, typeof(StringBuilder)));
+        // A value the XML serializer fails on is an error, not a half-written stream.
+        Assert.Throws<InvalidOperationException>(() => SerializationHelper.Serialize(new Unreadable(), SerializationType.XML, Utf8));
+    }
+
+    public class Unreadable
+    {
+        public string Name { get => throw new InvalidOperationException(); set { } }
+    }
+
+    [Fact]
+    public void DiskHelper_reads_back_the_scheduler_value_it_saved()
+    {
+        // The Data folder is there already, as after the client's first start.
+        string data = Directory.GetCurrentDirectory() + "\\Data";
+        Directory.CreateDirectory(data);
+        string file = DiskHelper.GetScheduleFilePath("03");
+        try
+        {
+            DiskHelper.SaveSchedulerData(2, 24);
+            string value = null;
+            Assert.True(DiskHelper.GetSchedulerData(ref value, file));
+            Assert.Equal("24", value);
+        }
+        finally
+        {
+            File.Delete(file);
+            Directory.Delete(data);
+        }
     }
 
     [Fact]

@@ -22,12 +22,14 @@ namespace WelveTra
 
         static long _minExpectedFreeBytes = 1024 * 1024 * 5; //5MB
 
-        static void SetFullControlPermissionsToEveryone(string path)
+        static void SetModifyPermissionsToUsers(string path)
         {
-            // Get the "Users" group
+            // Get the "Users" group. Every user who runs the client saves its settings here, so
+            // the group may modify the folder and its files, but not change their permissions or
+            // take ownership.
             var usersGroup = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
             var rule = new FileSystemAccessRule(usersGroup,
-                FileSystemRights.FullControl,
+                FileSystemRights.Modify,
                 InheritanceFlags.None,
                 PropagationFlags.NoPropagateInherit,
                 AccessControlType.Allow);
@@ -37,10 +39,10 @@ namespace WelveTra
             directorySecurity.ModifyAccessRule(AccessControlModification.Set, rule, out bool accessAllowed);
 
             if (!accessAllowed)
-                throw new InvalidOperationException("Failed to give full-control permission to all users for path " + path);
+                throw new InvalidOperationException("Failed to give modify permission to all users for path " + path);
 
             var inheritableRule = new FileSystemAccessRule(usersGroup,
-                FileSystemRights.FullControl,
+                FileSystemRights.Modify,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.InheritOnly,
                 AccessControlType.Allow);
@@ -48,7 +50,7 @@ namespace WelveTra
             directorySecurity.ModifyAccessRule(AccessControlModification.Add, inheritableRule, out bool inheritanceAllowed);
 
             if (!inheritanceAllowed)
-                throw new InvalidOperationException("Failed to give full-control permission inheritance to all users for " + path);
+                throw new InvalidOperationException("Failed to give modify permission inheritance to all users for " + path);
 
             directoryObj.SetAccessControl(directorySecurity);
         }
@@ -61,7 +63,7 @@ namespace WelveTra
             if (!Directory.Exists(workdir))
             {
                 Directory.CreateDirectory(workdir);
-                SetFullControlPermissionsToEveryone(workdir);
+                SetModifyPermissionsToUsers(workdir);
             }
 
             return workdir;
@@ -87,6 +89,7 @@ namespace WelveTra
             if (IsDiskOutOfSpace(_minExpectedFreeBytes))
             {
                 var message = string.Format("Not enough space on hard disk [{0}:]. Please ensure you have at least 5MB of free space on [{0}:]", GetInstallationDriveLetter());
+                throw new IOException(message);
             }
         }
 
@@ -143,7 +146,9 @@ namespace WelveTra
                                 inode = reader.Name;
                                 break;
                             case XmlNodeType.Text:
-                                if (inode == "scheduler")
+                                // SaveSchedulerData names the element after the scheduler:
+                                // QuickScheduler, FullScheduler or UpdateScheduler.
+                                if (inode.EndsWith("Scheduler"))
                                 {
                                     data = reader.Value;
                                 }

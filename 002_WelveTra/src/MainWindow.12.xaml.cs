@@ -28,7 +28,7 @@ namespace WelveTra
 
         private async Task<bool> SendGetServersCommandAsync(string command)
         {
-            // Never set to true here, so every path returns false.
+            // Set to true once the service's reply has been read.
             bool _conn = false;
             try
             {
@@ -43,6 +43,7 @@ namespace WelveTra
                     log.LogWrite($"Sending a command: {command}\n");
                     pipe.Write(byteCommand, 0, byteCommand.Length);
                     byte[] _nextString = await Task.Run(() => ReadMessage(pipe));
+                    _conn = true;
                 }
             }
             catch (Exception e)

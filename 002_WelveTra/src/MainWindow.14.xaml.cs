@@ -26,13 +26,13 @@ namespace WelveTra
     {
         /// <summary>
         /// Returns before the disconnect finishes; the task is not awaited, so an exception from
-        /// DisconnectAsync never reaches the caller, and DisconnectAsync runs on a thread-pool
-        /// thread, not the UI thread.
+        /// DisconnectAsync never reaches the caller. DisconnectAsync is queued on the UI thread,
+        /// since it updates controls.
         /// </summary>
         public void Disconnect()
         {
             // Run DisconnectAsync in a fire-and-forget manner
-            Task.Run(async () => await DisconnectAsync());
+            Dispatcher.BeginInvoke(new Action(async () => await DisconnectAsync()));
         }
     }
 }

@@ -59,6 +59,7 @@ public partial class MainWindow : Window
                             DownloadSpeed.Text = "0 Mbps";
                             UploadSpeed.Text = "0 Mbps";
                             _disconnected = true;
+                            disconnected = true;
                             if (display_desktop_notifications && WindowState == WindowState.Minimized)
                             {
                                 App.notifyTrayIcon.ShowBalloonTip(2000, "TelteRia VPN", "Disconnected from " + last_hostname + " using " + protocol_name, System.Windows.Forms.ToolTipIcon.Info);
@@ -76,6 +77,7 @@ public partial class MainWindow : Window
                         DownloadSpeed.Text = "0 Mbps";
                         UploadSpeed.Text = "0 Mbps";
                         _disconnected = true;
+                        disconnected = true;
                         if (display_desktop_notifications && WindowState == WindowState.Minimized)
                         {
                             App.notifyTrayIcon.ShowBalloonTip(2000, "TelteRia VPN", "Disconnected from " + last_hostname + " using " + protocol_name, System.Windows.Forms.ToolTipIcon.Info);

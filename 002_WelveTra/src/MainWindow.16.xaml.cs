@@ -185,7 +185,7 @@ namespace WelveTra
 
             while (counter < max_trials)
             {
-                var _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+                using var _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
 
                 try
                 {
@@ -237,7 +237,7 @@ namespace WelveTra
 
             while (counter < max_trials)
             {
-                var _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+                using var _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
 
                 try
                 {
@@ -280,7 +280,7 @@ namespace WelveTra
             {
                 log.LogWrite(String.Format("Checking location, {0}", counter + 1));
 
-                var _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+                using var _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
 
                 log.LogWrite(String.Format("Checking location2, {0}", counter + 1));
 

@@ -127,16 +127,21 @@ namespace WelveTra
 
         }
         /// <summary>
-        /// Blocks the calling thread until the asynchronous attempt completes, and returns whatever
-        /// that attempt returns.
+        /// Waits until the asynchronous attempt completes, and returns whatever that attempt
+        /// returns. The attempt runs on the UI thread, since it reads and sets controls, and the UI
+        /// thread keeps handling its messages meanwhile, so the attempt's awaits can resume there.
         /// </summary>
         public bool TryToConnect(bool swtch = false)
         {
-            return Task.Run(async () =>
+            return Dispatcher.Invoke(() =>
             {
-                return await TryToConnectAsync(swtch);
+                Task<bool> attempt = TryToConnectAsync(swtch);
+                DispatcherFrame frame = new DispatcherFrame();
+                attempt.ContinueWith(_ => frame.Continue = false);
+                Dispatcher.PushFrame(frame);
+                return attempt.Result;
 
-            }).Result;
+            });
 
         }
 
@@ -295,8 +300,9 @@ namespace WelveTra
                             LocationCB.SelectedIndex = ix;
                         else
                             LocationCB.SelectedIndex = 0;
+                        // An empty list leaves nothing selected, and so no name and no server.
                         selectedItem = LocationCB.SelectedItem as Location;
-                        name = selectedItem.HostName;
+                        name = selectedItem?.HostName;
 
                     }
                     Server server = ServerList.FirstOrDefault(s => s.hostname == name);
@@ -357,11 +363,11 @@ namespace WelveTra
 
 
                     // The disconnect is routed through the dispatcher because the UI is updated
-                    // after a background check.
+                    // after a background check. ShowInternetError resets the UI through
+                    // VPNDisconnected itself, so the disconnect is counted once.
                     await Dispatcher.InvokeAsync(() =>
                     {
                         _connectionTimer.Stop();
-                        VPNDisconnected(false);
                         ShowInternetError();
 
                     });
@@ -926,7 +932,7 @@ namespace WelveTra
                     {
                         int numberOfBytesRead = 0;
                         Memory<byte> buffer = new byte[64 * 1000];
-                        Stream stream = await client.GetStreamAsync("https://www.google.com", ct);
+                        using Stream stream = await client.GetStreamAsync("https://www.google.com", ct);
 
 
                         DateTime dt1 = DateTime.UtcNow;
@@ -940,10 +946,10 @@ namespace WelveTra
                         }
                         DateTime dt2 = DateTime.UtcNow;
 
-                        // For example, 2,097,152 bytes read in 0.5 seconds gives 2 / 0.5 = 4,
-                        // shown as "4 Mbps".
+                        // For example, 2,097,152 bytes read in 0.5 seconds are 16 megabits, and
+                        // 16 / 0.5 = 32 is shown as "32 Mbps".
                         var bytesInMb = 1024.0 * 1024.0;
-                        var mb = numberOfBytesRead / bytesInMb;
+                        var mb = numberOfBytesRead * 8 / bytesInMb;
                         var seconds = (dt2 - dt1).TotalSeconds;
                         ret_value = String.Format("{0} Mbps", Math.Round(mb / seconds, 2));
 
@@ -964,8 +970,8 @@ namespace WelveTra
         public static async Task<string> HttpGetAsync(string uri)
         {
             string content = null;
-            HttpClient client = new HttpClient();
-            var response = await client.GetAsync(uri);
+            using HttpClient client = new HttpClient();
+            using var response = await client.GetAsync(uri);
             if (response.IsSuccessStatusCode)
             {
                 content = await response.Content.ReadAsStringAsync();

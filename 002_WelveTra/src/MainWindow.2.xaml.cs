@@ -214,10 +214,9 @@ namespace WelveTra
 
             if (current_theme != null)
             {
-                // The previous theme was added to MergedDictionaries, and Remove here works on the
-                // top-level resource keys. The MergedDictionaries list is never trimmed, so
-                // dictionaries can pile up and the most recently added one wins.
-                Application.Current.Resources.Remove(current_theme);
+                // The previous theme was added to MergedDictionaries, so it is removed from there
+                // and only the most recent switch stays merged over the start-up theme.
+                Application.Current.Resources.MergedDictionaries.Remove(current_theme);
             }
 
             // The new dictionary is remembered so the next theme switch can find it.

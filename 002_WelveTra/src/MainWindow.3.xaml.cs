@@ -55,8 +55,9 @@ namespace WelveTra
                                 App.notifyTrayIcon.ShowBalloonTip(5000, "TelteRia VPN", "Exiting the app, please wait", System.Windows.Forms.ToolTipIcon.Info);
                             }
                             // Pauses 2 seconds after the notice, and only when notifications are
-                            // on, before logout is started.
-                            Thread.Sleep(2000);
+                            // on, before logout is started. The pauses here are awaited, so the
+                            // window keeps responding while the app exits.
+                            await Task.Delay(2000);
                         }
                         Task<bool> t1 = Task.Run(async () => await SendLogoutCommandAsync());
 
@@ -65,7 +66,7 @@ namespace WelveTra
                         // then shuts down whether or not LogoutSuccess ever became true.
                         while (LogoutSuccess != true && x <= 24)
                         {
-                            Thread.Sleep(500);
+                            await Task.Delay(500);
                             x++;
                             // Since x counts 500 ms steps, x % 12 == 0 fires at x = 12 and x = 24,
                             // so the balloon repeats about every 6 seconds while the wait goes on.
@@ -198,7 +199,7 @@ namespace WelveTra
         {
             log.LogWrite($"LocationCB_SelectionChanged discon: {disconnecting} switch: {switching} minimized: {minimized} connected: {Connected}");
             selection_changed = true;
-            selectedLocation = sender as Location;
+            selectedLocation = LocationCB.SelectedItem as Location;
             // Reconnects only when already connected and not disconnecting or switching; otherwise
             // the choice is just stored for the next connect.
             if (!disconnecting && Connected && !switching)
@@ -220,11 +221,12 @@ namespace WelveTra
                     //select first item with current country code
                     List<Location> items = LocationCB.Items.Cast<Location>().ToList();
                     // With nothing selected, the first location matching country_code is picked,
-                    // or index 0 when none matches.
+                    // or index 0 when none matches. An empty list leaves nothing selected, and so
+                    // no hostname and no server.
                     int index = items.FindIndex(x => x.Country == country_code);
                     LocationCB.SelectedIndex  = index >= 0 ? index:0;
                     location = LocationCB.SelectedItem as Location;
-                    hostname = location.HostName;
+                    hostname = location?.HostName;
                 }
 
                 Server server = ServerList.FirstOrDefault(s => s.hostname == hostname);

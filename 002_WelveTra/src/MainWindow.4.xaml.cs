@@ -45,13 +45,15 @@ namespace WelveTra
             this.VPNConnecting();
             try
             {
-                // If vpn_protocol is missing or not a number, cmd stays 0 after the message box,
-                // so the request still goes out as OpenVPN.
+                // If vpn_protocol is missing or not a number, the message box asks for a default
+                // connection, and nothing is sent.
                 cmd = int.Parse(this.vpn_protocol);
             }
             catch (Exception e)
             {
                 System.Windows.Forms.MessageBox.Show("Please set up the default connection first", "Error");
+                VPNDisconnected();
+                return;
             }
 
             this.SetVPNCommand2(cmd);

@@ -153,13 +153,13 @@ namespace WelveTra
 
                                     break;
                                 }
-                                else if (info != null && info["code"] == 1 && info["err"] != 0)
-                                {
-                                    // In a "||" reply, only parts with code 1 and a non-zero err
-                                    // count as rejections. Parts with any other code leave fail
-                                    // unchanged, so the command is sent again.
-                                    fail++;
-                                }
+                            }
+
+                            // A "||" reply with no successful part counts as one rejection,
+                            // however many of its parts reject the login.
+                            if (fail != 10)
+                            {
+                                fail++;
                             }
                         }
                         else
@@ -201,10 +201,10 @@ namespace WelveTra
 
                                 break;
                             }
-                            else if (info != null)
+                            else
                             {
-                                // In a single reply, any parsed reply other than success counts as
-                                // a rejection, whatever its code.
+                                // In a single reply, any reply other than success counts as a
+                                // rejection, whatever its code, and so does an empty reply.
                                 fail++;
                             }
                         }

@@ -94,6 +94,7 @@ namespace WelveTra
                             {
                                 log.LogWrite("Logout successful: " + respObj);
                                 LogoutSuccess = true;
+                                conn = true;
                                 Dispatcher.Invoke(() =>
                                 {
                                     DownloadSpeed.Text = "0 Mbps";
@@ -116,14 +117,19 @@ namespace WelveTra
                         {
                             log.LogWrite("Logout successful: " + respObj);
                             LogoutSuccess = true;
+                            conn = true;
                         }
                         else
                         {
                             log.LogWrite("Logout failed: " + response);
                         }
                     }
-                    log.LogWrite("Logout successful");
-                    LogoutSuccess = true;
+                    // Only a reply with code 45 counts as a successful logout.
+                    if (conn)
+                    {
+                        log.LogWrite("Logout successful");
+                        LogoutSuccess = true;
+                    }
                 }
             }
             catch (Exception)

@@ -88,6 +88,7 @@ namespace WelveTra
                                 {
                                     switching = false;
                                     Connected = true;
+                                    ok = true;
                                     
                                     // Not awaited, so the switch finishes without waiting for the
                                     // speed check.
@@ -118,6 +119,7 @@ namespace WelveTra
                             {
                                 switching = false;
                                 Connected = true;
+                                ok = true;
 
                                 Task.Run(async () =>
                                 {

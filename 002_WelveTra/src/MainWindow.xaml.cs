@@ -537,11 +537,11 @@ namespace WelveTra
                 try
                 {
                     log.LogWrite("Checking location");
-                    // The lookup runs on the thread pool and is blocked on with Result, which
-                    // avoids awaiting on the UI thread here. A failure leaves country_code at its
-                    // earlier value, which defaults to "US".
+                    // The lookup runs on the thread pool and is awaited, so the window keeps
+                    // responding meanwhile. A failure leaves country_code at its earlier value,
+                    // which defaults to "US".
                     var task = Task.Run(async () => await CheckLocationAsync());
-                    country_code = task.Result.ToUpper();
+                    country_code = (await task).ToUpper();
                     // An empty lookup result falls back to "US" before it is stored.
                     if (country_code == "")
                     {

@@ -105,8 +105,7 @@ namespace WelveTra
         {
             lock (_syncRoot)
             {
-                // This flag is never set to true, so Persist always returns false, even when the
-                // write succeeds.
+                // Set to true once the content is written.
                 bool toReturn = false;
                 // Empty or null content writes nothing, so with Append mode an empty save leaves
                 // the existing file as it is.
@@ -127,6 +126,7 @@ namespace WelveTra
                         if (fileStream.CanWrite)
                         {
                             fileStream.Write(contentBytes, 0, contentBytes.Length);
+                            toReturn = true;
                         }
                         // Initialize() does not clear a byte array; the bytes stay in memory until
                         // collected.

@@ -29,10 +29,10 @@ namespace WelveTra
         private System.Text.Encoding _contentEncoding;
         private SerializationType _serializationType;
         /// <summary>
-        /// Append is the default, so unless the mode is changed, each save adds to the end of the
-        /// file rather than replacing it.
+        /// Create is the default, so each save replaces the file; a read takes the whole file as
+        /// one object.
         /// </summary>
-        FileMode _persistenceMode = FileMode.Append;
+        FileMode _persistenceMode = FileMode.Create;
         string _fileName;
 
         #endregion Private Variables
@@ -141,7 +141,7 @@ namespace WelveTra
 
         #region Constructor
         public PersistentData()
-            : this(FileMode.Append) { }
+            : this(FileMode.Create) { }
 
         public PersistentData(FileMode persistenceMode)
         {

@@ -80,6 +80,7 @@ namespace WelveTra
                             }
                             catch (Exception)
                             {
+                                throw;
                             }
                             break;
                     }
@@ -131,6 +132,7 @@ namespace WelveTra
                                 }
                                 catch (Exception)
                                 {
+                                    throw;
                                 }
                                 break;
                         }

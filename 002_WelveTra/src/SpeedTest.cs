@@ -457,7 +457,7 @@ namespace WelveTra
             // Pings during the download, so the latency may rise under load.
             var pingTask = PingAsync();
 
-            double download = await MeasureDownloadAsync(srv.Value.DownloadUrl, 6000, 8);
+            double download = await MeasureDownloadAsync(srv.Value.Download100, 6000, 8);
             double upload = await MeasureUploadAsync(srv.Value.UploadUrl, 4000);
 
             return new SpeedTestResult
