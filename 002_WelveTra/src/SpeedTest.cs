@@ -28,8 +28,8 @@ namespace WelveTra
         {
             System.IO.Directory.CreateDirectory(logFilePath);
             log = new LogWriter(logFilePath);
-            log.LogSpeedTeWrite("============================");
-            log.LogSpeedTeWrite("WelveTra speed test");
+            log.LogSpeedTestWrite("============================");
+            log.LogSpeedTestWrite("WelveTra speed test");
         }
 
         private static readonly string FallbackUploadUrl = "http://speedtest.tele2.net/upload.php";
@@ -132,7 +132,7 @@ namespace WelveTra
 
         public static void Log(string message)
         {
-            log.LogSpeedTeWrite($"[GetStats {DateTime.Now:HH:mm:ss.fff}] {message}");
+            log.LogSpeedTestWrite($"[GetStats {DateTime.Now:HH:mm:ss.fff}] {message}");
         }
 
         /// <summary>

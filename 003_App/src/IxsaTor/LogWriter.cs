@@ -5,10 +5,10 @@ namespace IxsaTor
 {
     public class LogWriter
     {
-        private string m_exePath = string.Empty;
-        public LogWriter(string exePath)
+        private string m_logFolder = string.Empty;
+        public LogWriter(string logFolder)
         {
-            m_exePath = exePath;
+            m_logFolder = logFolder;
         }
         public void LogWrite(string logMessage)
         {
@@ -18,7 +18,7 @@ namespace IxsaTor
         {
             LogWeekWrite("Update", logMessage);
         }
-        public void LogSpeedTeWrite(string logMessage)
+        public void LogSpeedTestWrite(string logMessage)
         {
             LogWeekWrite("SpeedTest", logMessage);
         }
@@ -28,12 +28,12 @@ namespace IxsaTor
             {
                 // Integer division gives a week index from 0 to 52; DayOfYear 1 to 6 maps to 0,
                 // day 365 maps to 52, and day 366 also maps to 52.
-                int WeeknofThanYeari = DateTime.Now.DayOfYear / 7;
-                int yeari = DateTime.Now.Year;
+                int weekOfYear = DateTime.Now.DayOfYear / 7;
+                int year = DateTime.Now.Year;
 
                 // The file is opened and closed on every call, so separate calls never hold the
                 // file open between them.
-                using (StreamWriter w = File.AppendText(m_exePath + "\\" + String.Format("{0}{1}_{2}.txt", filePrefix, yeari, WeeknofThanYeari)))
+                using (StreamWriter w = File.AppendText(m_logFolder + "\\" + String.Format("{0}{1}_{2}.txt", filePrefix, year, weekOfYear)))
                 {
                     Log(logMessage, w);
                 }
