@@ -56,10 +56,10 @@ namespace NetworkMonitor
                 var connectivityLevel = profile.GetNetworkConnectivityLevel();
                 return connectivityLevel switch
                 {
-                    global::Windows.Networking.Connectivity.NetworkConnectivityLevel.InternetAccess => InternetConnectivityLevel.FullInternet,
-                    global::Windows.Networking.Connectivity.NetworkConnectivityLevel.ConstrainedInternetAccess => InternetConnectivityLevel.LimitedInternet,
-                    global::Windows.Networking.Connectivity.NetworkConnectivityLevel.LocalAccess => InternetConnectivityLevel.LocalNetworkOnly,
-                    global::Windows.Networking.Connectivity.NetworkConnectivityLevel.None => InternetConnectivityLevel.NoConnection,
+                    NetworkConnectivityLevel.InternetAccess => InternetConnectivityLevel.FullInternet,
+                    NetworkConnectivityLevel.ConstrainedInternetAccess => InternetConnectivityLevel.LimitedInternet,
+                    NetworkConnectivityLevel.LocalAccess => InternetConnectivityLevel.LocalNetworkOnly,
+                    NetworkConnectivityLevel.None => InternetConnectivityLevel.NoConnection,
                     _ => InternetConnectivityLevel.NoConnection
                 };
             }
