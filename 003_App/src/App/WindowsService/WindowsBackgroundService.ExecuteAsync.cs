@@ -41,7 +41,7 @@ public sealed partial class WindowsBackgroundService : BackgroundService
                 }
             };
             callback = CallbackHandler; // to prevent garbage collection
-            int ret_code = InitOVSCore(callback);
+            InitOVSCore(callback);
             logger.LogInformation("InitOVSCore complete");
             log.LogWrite($"WelveTra Service init command sent");
             Thread.Sleep(1000);
@@ -116,8 +116,8 @@ public sealed partial class WindowsBackgroundService : BackgroundService
                                 await pipeServer.WaitForConnectionAsync(stoppingToken);
                                 byte[] buffer = ReadMessage(pipeServer);
                                 string message = Encoding.UTF8.GetString(buffer);
-                                dynamic? file_config = JsonConvert.DeserializeObject(message);
-                                if (file_config != null && file_config["cmd"] == 0)
+                                dynamic? message_config = JsonConvert.DeserializeObject(message);
+                                if (message_config != null && message_config["cmd"] == 0)
                                 {
                                     string result = "{\"code\": 0,\"data\":0,\"err\":0}";
                                     if (queue.Count > 0)
@@ -136,8 +136,8 @@ public sealed partial class WindowsBackgroundService : BackgroundService
                                     {
                                         result = "{\"code\": 5,\"data\":0,\"err\":0}";
                                     }
-                                    byte[] buffer7 = Encoding.UTF8.GetBytes(result);
-                                    pipeServer.Write(buffer7, 0, buffer7.Length);
+                                    byte[] result_buf = Encoding.UTF8.GetBytes(result);
+                                    pipeServer.Write(result_buf, 0, result_buf.Length);
                                     pipeServer.Flush();
                                     continue;
                                 }
@@ -145,49 +145,49 @@ public sealed partial class WindowsBackgroundService : BackgroundService
 
 
 
-                                bool connect_cmd = false;
+                                bool login_cmd = false;
                                 bool addserver_cmd = false;
                                 bool addserver_cmd_ex = false;
                                 bool serverlist_cmd = false;
                                 bool server_info_cmd = false;
                                 bool disconnect_cmd = false;
-                                bool check_service_status = false;
-                                bool remove_port_forward = false;
-                                bool stop_cmd = false;
-                                bool update_info_cmd = false;
-                                if (file_config != null && file_config["cmd"] == 1)
+                                bool get_servers_cmd = false;
+                                bool switch_server_cmd = false;
+                                bool logout_cmd = false;
+                                bool vpn_type_cmd = false;
+                                if (message_config != null && message_config["cmd"] == 1)
                                 {
-                                    connect_cmd = true;
+                                    login_cmd = true;
                                 }
-                                else if (file_config != null && file_config["cmd"] == 3)
+                                else if (message_config != null && message_config["cmd"] == 3)
                                 {
                                     addserver_cmd = true;
                                     addserver_cmd_ex = true;
                                     serverlist_cmd = true;
                                     server_info_cmd = true;
                                 }
-                                else if (file_config != null && file_config["cmd"] == 4)
+                                else if (message_config != null && message_config["cmd"] == 4)
                                 {
                                     serverlist_cmd = true;
                                     disconnect_cmd = true;
                                 }
-                                else if (file_config != null && file_config["cmd"] == 24)
+                                else if (message_config != null && message_config["cmd"] == 24)
                                 {
-                                    check_service_status = true;
+                                    get_servers_cmd = true;
                                 }
-                                else if (file_config != null && file_config["cmd"] == 38)
+                                else if (message_config != null && message_config["cmd"] == 38)
                                 {
-                                    stop_cmd = true;
+                                    logout_cmd = true;
                                 }
-                                else if (file_config != null && file_config["cmd"] == 51)
+                                else if (message_config != null && message_config["cmd"] == 51)
                                 {
-                                    update_info_cmd = true;
+                                    vpn_type_cmd = true;
                                 }
-                                else if (file_config != null && file_config["cmd"] == 41)
+                                else if (message_config != null && message_config["cmd"] == 41)
                                 {
-                                    remove_port_forward = true;
+                                    switch_server_cmd = true;
                                 }
-                                else if (file_config != null && file_config["cmd"] == 50)
+                                else if (message_config != null && message_config["cmd"] == 50)
                                 {
                                     log.LogWrite("processing update check command");
                                     string update_msg = string.Empty;
@@ -230,7 +230,7 @@ public sealed partial class WindowsBackgroundService : BackgroundService
                                     pipeServer.Flush();
                                     continue;
                                 }
-                                else if (file_config != null && file_config["cmd"] == 53)
+                                else if (message_config != null && message_config["cmd"] == 53)
                                 {
                                     log.LogWrite("GUI confirmed update (cmd 53)");
                                     if (string.IsNullOrEmpty(LastUpdateUrl))
@@ -242,7 +242,7 @@ public sealed partial class WindowsBackgroundService : BackgroundService
                                         pipeServer.Flush();
                                         continue;
                                     }
-                                    _ = Task.Run(() => CheckAndReplaceIfNewVersion(LastUpdateUrl));
+                                    _ = Task.Run(() => DownloadAndRunUpdate(LastUpdateUrl));
                                     continue;
                                 }
                                 CmdProc(message);
@@ -278,15 +278,15 @@ public sealed partial class WindowsBackgroundService : BackgroundService
                                             data = cmdProcResult;
                                         else
                                             data = data + "||" + cmdProcResult;
-                                        if (connect_cmd && cmd_config["code"] == 1)
+                                        if (login_cmd && cmd_config["code"] == 1)
                                             break;
-                                        if (connect_cmd && cmd_config["code"] != 1)
+                                        if (login_cmd && cmd_config["code"] != 1)
                                             continue;
                                         if (addserver_cmd && cmd_config["code"] == 3)
                                             continue;
                                         if (addserver_cmd_ex && cmd_config["code"] == 4)
                                         {
-                                            if (remove_port_forward)
+                                            if (switch_server_cmd)
                                                 continue;
                                             break;
                                         }
@@ -306,19 +306,19 @@ public sealed partial class WindowsBackgroundService : BackgroundService
                                         }
                                         if (serverlist_cmd && cmd_config["code"] == 5)
                                             break;
-                                        if (check_service_status)
+                                        if (get_servers_cmd)
                                         {
                                             if ((cmd_config["err"] == 2 && cmd_config["data"] == null) || (cmd_config["err"] == 0 && cmd_config["data"] != null))
                                                 break;
                                             continue;
                                         }
-                                        if (update_info_cmd && cmd_config["code"] == 46)
+                                        if (vpn_type_cmd && cmd_config["code"] == 46)
                                             break;
-                                        if (remove_port_forward && cmd_config["code"] == 43)
+                                        if (switch_server_cmd && cmd_config["code"] == 43)
                                             break;
-                                        if (stop_cmd && cmd_config["code"] == 45)
+                                        if (logout_cmd && cmd_config["code"] == 45)
                                             break;
-                                        if (!(serverlist_cmd | disconnect_cmd | remove_port_forward))
+                                        if (!(serverlist_cmd | disconnect_cmd | switch_server_cmd))
                                             break;
                                     }
 
@@ -340,8 +340,8 @@ public sealed partial class WindowsBackgroundService : BackgroundService
 
                                 }
 
-                                byte[] buffer2 = Encoding.UTF8.GetBytes(data);
-                                pipeServer.Write(buffer2, 0, buffer2.Length);
+                                byte[] data_buf = Encoding.UTF8.GetBytes(data);
+                                pipeServer.Write(data_buf, 0, data_buf.Length);
                                 pipeServer.Flush();
                             }
                             await Task.Delay(TimeSpan.FromSeconds(1), stoppingToken);

@@ -23,7 +23,7 @@ namespace App.WindowsService
 {
     public sealed partial class WindowsBackgroundService : BackgroundService
     {
-        Microsoft.Extensions.Logging.ILogger<WindowsBackgroundService> logger;
+        ILogger<WindowsBackgroundService> logger;
 
 
 
@@ -47,7 +47,7 @@ namespace App.WindowsService
         public static extern void FinalizeOVSCore();
         Queue<string> queue;
 
-        public WindowsBackgroundService(Microsoft.Extensions.Logging.ILogger<WindowsBackgroundService> logger)
+        public WindowsBackgroundService(ILogger<WindowsBackgroundService> logger)
         {
             this.logger = logger;
             queue = new Queue<string>();
@@ -59,12 +59,12 @@ namespace App.WindowsService
          
             if (value != null)
             {
-                setText(value);
+                EnqueueMessage(value);
             }
             return true;
         }
 
-        void setText(string text)
+        void EnqueueMessage(string text)
         {
             queue.Enqueue(text);
         }
@@ -124,7 +124,7 @@ namespace App.WindowsService
             CmdProc(@"{""cmd"":4}");
         }
 
-        async Task CheckAndReplaceIfNewVersion(string url)
+        async Task DownloadAndRunUpdate(string url)
         {
             try
             {
