@@ -56,7 +56,7 @@ namespace WelveTra
                 return;
             }
 
-            this.SetVPNCommand2(cmd);
+            this.SetVPNCommand(cmd);
             // The protocol number picks which fields go into data. Any value outside 0-3 leaves
             // command empty, yet an empty string is still written to the pipe.
             switch (cmd)
@@ -91,24 +91,24 @@ namespace WelveTra
             this.log.LogWrite("protocol name:" + protocol_name);
             this.log.LogWrite("sending a command: " + command);
 
-                using (var npipeClient = new NamedPipeClientStream(".", "dpvpnpipe",
+                using (var pipeClient = new NamedPipeClientStream(".", "dpvpnpipe",
                 PipeDirection.InOut))
                 {
                     // Throws TimeoutException if the service does not open the pipe within timeout
                     // milliseconds; nothing here catches it, so the failure leaves Connect.
-                    npipeClient.Connect(this.timeout);
+                    pipeClient.Connect(this.timeout);
                     // Message mode lets ReadMessage take the service's reply as one whole message.
-                    npipeClient.ReadMode = PipeTransmissionMode.Message;
+                    pipeClient.ReadMode = PipeTransmissionMode.Message;
 
                     // Encoding.Default on .NET 8 is UTF-8, which matches the UTF-8 decode of the
                     // reply below.
-                    byte[] ssw = System.Text.Encoding.Default.GetBytes(command);
-                    npipeClient.Write(ssw, 0, ssw.Length);
+                    byte[] commandBytes = System.Text.Encoding.Default.GetBytes(command);
+                    pipeClient.Write(commandBytes, 0, commandBytes.Length);
 
                     // Blocks the calling thread for half a second before reading the reply.
                     Thread.Sleep(500);
 
-                    byte[] data = ReadMessage(npipeClient);
+                    byte[] data = ReadMessage(pipeClient);
                     this.connStatus = 0;
                     string line = Encoding.UTF8.GetString(data);
                     // Buttons are re-enabled as soon as any reply arrives, before it is parsed.

@@ -90,24 +90,24 @@ namespace WelveTra
                 // connection throws.
                 last_protocol_name = protocol_name;
                 log.LogWrite("sending a command: " + param);
-                using (NamedPipeClientStream _clientComObject = new NamedPipeClientStream(".", "dpvpnpipe", PipeDirection.InOut))
+                using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", "dpvpnpipe", PipeDirection.InOut))
                 {
                     // Throws TimeoutException if the service pipe is not available within the
                     // timeout; the catch below then reports the failure.
-                    _clientComObject.Connect(timeout);
+                    pipe.Connect(timeout);
                     // Message mode lets ReadMessage read one whole reply per call instead of an
                     // arbitrary byte chunk.
-                    _clientComObject.ReadMode = PipeTransmissionMode.Message;
+                    pipe.ReadMode = PipeTransmissionMode.Message;
                     // The command is encoded with the platform default encoding while the reply is
                     // decoded as UTF-8; non-ASCII values depend on the two agreeing.
                     byte[] messageBytes = System.Text.Encoding.Default.GetBytes(param);
-                    _clientComObject.Write(messageBytes, 0, messageBytes.Length);
+                    pipe.Write(messageBytes, 0, messageBytes.Length);
                     // The blocking read runs on a worker thread so the UI thread stays responsive;
                     // the code after the await updates controls, so it must resume on the UI
                     // thread.
-                    byte[] messageByte = await Task.Run(() => ReadMessage(_clientComObject));
+                    byte[] replyBytes = await Task.Run(() => ReadMessage(pipe));
                     connStatus = 0;
-                    string resp = System.Text.Encoding.UTF8.GetString(messageByte);
+                    string resp = System.Text.Encoding.UTF8.GetString(replyBytes);
                     log.LogWrite("Connect result:" + resp);
                     // One reply can carry several JSON objects joined by "||"; each is handled in
                     // order, so a success followed by a failure ends in the disconnected state.

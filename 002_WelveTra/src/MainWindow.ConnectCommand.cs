@@ -182,31 +182,31 @@ namespace WelveTra
 
                     // The blocking read runs on a worker thread so the window stays responsive
                     // while the service connects.
-                    byte[] result1 = await Task.Run(() => { return ReadMessage(pipe); }); 
+                    byte[] resultBytes = await Task.Run(() => { return ReadMessage(pipe); }); 
 
                     connStatus = 0;
 
-                    string strResult1 = System.Text.Encoding.UTF8.GetString(result1);
+                    string strResult = System.Text.Encoding.UTF8.GetString(resultBytes);
 
-                    log.LogWrite("Connect result:" + strResult1);
+                    log.LogWrite("Connect result:" + strResult);
 
                     // The service may return several JSON messages joined by "||" in one pipe
                     // message. Each part is handled in turn, so a later failure part can clear
                     // Connected after an earlier part set it true.
-                    if (strResult1.Contains("||"))
+                    if (strResult.Contains("||"))
                     {
-                        string[] strConns = strResult1.Split("||");
+                        string[] strConns = strResult.Split("||");
                         foreach (string strConn in strConns)
                         {
-                            dynamic json_parsed1 = JsonConvert.DeserializeObject(strConn);
+                            dynamic json_part = JsonConvert.DeserializeObject(strConn);
 
                             
                             // Code 4 means connected. Using the dynamic comparison on a missing
                             // "code" key throws, which ends in the catch block.
-                            if (json_parsed1 != null && json_parsed1["code"] == 4)
+                            if (json_part != null && json_part["code"] == 4)
                             {
                                 Connected = true;
-                                log.LogWrite("Connected to " + hostname + " ip_address:" + ip_address + " - " + json_parsed1);
+                                log.LogWrite("Connected to " + hostname + " ip_address:" + ip_address + " - " + json_part);
                                 ShowGreenNotification("Connected to " + hostname + " ip_address:" + ip_address + " using " + protocol_name, true);
                                 
                                 //Save Settings
@@ -227,15 +227,15 @@ namespace WelveTra
                                 // This branch, unlike the single-message one, does not treat code
                                 // 12 as a failure. It also leaves the speed labels and
                                 // VPNDisconnected alone.
-                                if (json_parsed1 != null && (json_parsed1["code"] == 6 || json_parsed1["code"] == 7 || json_parsed1["err"] == -1))
+                                if (json_part != null && (json_part["code"] == 6 || json_part["code"] == 7 || json_part["err"] == -1))
                                 {
-                                    log.LogWrite("Connection Failed to " + hostname + " ip_address:" + ip_address + " - " + json_parsed1);
+                                    log.LogWrite("Connection Failed to " + hostname + " ip_address:" + ip_address + " - " + json_part);
 
                                     ShowRedNotification("Connection failed to " + hostname + " ip_address:" + ip_address + " using " + protocol_name);
                                     Connected = false;
 
                                     //Timeout
-                                    if (json_parsed1["err"] == -1)
+                                    if (json_part["err"] == -1)
                                     {
                                         timeout_occured = true;
                                     }                                    
@@ -246,7 +246,7 @@ namespace WelveTra
                     }
                     else
                     {
-                        dynamic json_parsed = JsonConvert.DeserializeObject(strResult1);
+                        dynamic json_parsed = JsonConvert.DeserializeObject(strResult);
 
                         if (json_parsed != null && json_parsed["code"] == 4)
                         {

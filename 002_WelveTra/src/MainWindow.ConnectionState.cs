@@ -131,11 +131,11 @@ namespace WelveTra
         /// returns. The attempt runs on the UI thread, since it reads and sets controls, and the UI
         /// thread keeps handling its messages meanwhile, so the attempt's awaits can resume there.
         /// </summary>
-        public bool TryToConnect(bool swtch = false)
+        public bool TryToConnect(bool switchServer = false)
         {
             return Dispatcher.Invoke(() =>
             {
-                Task<bool> attempt = TryToConnectAsync(swtch);
+                Task<bool> attempt = TryToConnectAsync(switchServer);
                 DispatcherFrame frame = new DispatcherFrame();
                 attempt.ContinueWith(_ => frame.Continue = false);
                 Dispatcher.PushFrame(frame);
@@ -146,14 +146,14 @@ namespace WelveTra
         }
 
         /// <summary>
-        /// Connects, or with swtch switches, to the server picked in LocationCB. If there are no
-        /// locations, or a disconnect is in progress, nothing is connected and only the selected
-        /// server's details are saved. Any exception ends in the timeout error display.
+        /// Connects, or with switchServer switches, to the server picked in LocationCB. If there
+        /// are no locations, or a disconnect is in progress, nothing is connected and only the
+        /// selected server's details are saved. Any exception ends in the timeout error display.
         /// </summary>
-        async Task<bool> TryToConnectAsync(bool swtch = false)
+        async Task<bool> TryToConnectAsync(bool switchServer = false)
         {
 
-            log.LogWrite($"Trying to connect to VPN {swtch}");
+            log.LogWrite($"Trying to connect to VPN {switchServer}");
            
             bool conn = false;
 
@@ -202,7 +202,7 @@ namespace WelveTra
                             // A switch keeps the running protocol and only sends the switch
                             // command. The location box is disabled during the switch so the
                             // target cannot change meanwhile.
-                            if (swtch)
+                            if (switchServer)
                             {
 
                                 LocationCB.IsEnabled = false;
@@ -495,10 +495,10 @@ namespace WelveTra
             });
         }
         /// <summary>
-        /// When not is false, the three banners are hidden. Passing true keeps a banner that is
-        /// already showing.
+        /// When keepNotification is false, the three banners are hidden. Passing true keeps a
+        /// banner that is already showing.
         /// </summary>
-        void VPNDisconnected(bool not = false)
+        void VPNDisconnected(bool keepNotification = false)
         {
             Dispatcher.Invoke(() =>
             {
@@ -539,7 +539,7 @@ namespace WelveTra
                 StatusTextGreen.Visibility = Visibility.Collapsed;
                 StatusConnecting.Visibility = Visibility.Collapsed;
 
-                if (!not)
+                if (!keepNotification)
                 {
                     RedNotification.Visibility = Visibility.Hidden;
                     GreenNotification.Visibility = Visibility.Hidden;

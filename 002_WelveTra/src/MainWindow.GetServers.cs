@@ -42,7 +42,7 @@ namespace WelveTra
                     byte[] byteCommand = Encoding.Default.GetBytes(command);
                     log.LogWrite($"Sending a command: {command}\n");
                     pipe.Write(byteCommand, 0, byteCommand.Length);
-                    byte[] _nextString = await Task.Run(() => ReadMessage(pipe));
+                    byte[] reply = await Task.Run(() => ReadMessage(pipe));
                     _conn = true;
                 }
             }

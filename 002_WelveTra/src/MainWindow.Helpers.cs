@@ -317,9 +317,7 @@ namespace WelveTra
         /// </summary>
         private string GetFlag(string country)
         {
-            string _path = "Resources/" + country.ToLower() + ".png";
-
-            return _path;
+            return "Resources/" + country.ToLower() + ".png";
         }
 
         static byte[] ReadMessage(PipeStream pipe)

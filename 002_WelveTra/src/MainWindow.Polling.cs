@@ -51,7 +51,7 @@ namespace WelveTra
 
                 // SendCommand catches its own errors, so this catch only sees failures in the
                 // disconnect handling below.
-                if(abonormal_disconnect==true)
+                if(abnormal_disconnect==true)
                 {
                     // Polling stops before the UI update, so no further tick reports the same drop
                     // while the warning is showing.
@@ -70,7 +70,7 @@ namespace WelveTra
 
                     // Cleared after handling so that a later StartPolling does not act on an old
                     // disconnect.
-                    abonormal_disconnect = false;
+                    abnormal_disconnect = false;
 
                 }
 
@@ -93,7 +93,7 @@ namespace WelveTra
 
         /// <summary>
         /// Polls the service once over a fresh pipe connection. A reply with code 7 or 5 sets
-        /// abonormal_disconnect for PollCommand to act on. A failure anywhere, including the
+        /// abnormal_disconnect for PollCommand to act on. A failure anywhere, including the
         /// connect timeout, shows the timeout error instead.
         /// </summary>
         private async Task SendCommand(string command)
@@ -134,12 +134,12 @@ namespace WelveTra
                     {
 
                         // Connection closed by VPN app - front error handle
-                        abonormal_disconnect = true;
+                        abnormal_disconnect = true;
 
                     }
                     else if (result != null && (result["code"] == 0 && result["err"] != 0))
                     {
-                        abonormal_disconnect = false;
+                        abnormal_disconnect = false;
 
                     }
 

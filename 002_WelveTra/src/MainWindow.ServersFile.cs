@@ -22,7 +22,7 @@ namespace WelveTra
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Loads ServerList from servers_path only while it is empty, builds LocationList1 only
+        /// Loads ServerList from servers_path only while it is empty, builds AllLocationList only
         /// while LocationList is empty, then filters by protocol (0 OpenVPN, 1 IKE, 2 WireGuard, 3
         /// SS2) and preselects an entry.
         /// </summary>
@@ -136,14 +136,13 @@ namespace WelveTra
 
             log.LogWrite($"Finished processing servers: {ServerList.Count} servers loaded");
 
-            // LocationList is checked, not LocationList1, so a protocol filter that matched
-            // nothing makes the next call rebuild LocationList1 from the cached servers.
+            // LocationList is checked, not AllLocationList, so a protocol filter that matched
+            // nothing makes the next call rebuild AllLocationList from the cached servers.
             if (LocationList.Count == 0 && ServerList.Count > 0)
             {
-                LocationList1 = new List<Location>();
-                int ct = 0;
+                AllLocationList = new List<Location>();
 
-                // Sorting by name, then city, fixes the order of LocationList1 and of every
+                // Sorting by name, then city, fixes the order of AllLocationList and of every
                 // filtered list taken from it.
                 ServerList = ServerList.OrderBy(f => f.name).ThenBy(s => s.city).ToList();
 
@@ -161,9 +160,7 @@ namespace WelveTra
 
                     // OpenVPN covers both openvpn keys and IKE covers both ikev2 and l2tp, so
                     // either flag makes the location show for that protocol.
-                    LocationList1.Add(new Location(server.hostname, server.country, GetFlag(server.country), country_name, server.protocols_wg, server.protocols_ss2, server.protocols_openvpn || server.protocols_openvpn2, server.protocols_ikev2 || server.protocols_l2tp));
-
-                    ct++;
+                    AllLocationList.Add(new Location(server.hostname, server.country, GetFlag(server.country), country_name, server.protocols_wg, server.protocols_ss2, server.protocols_openvpn || server.protocols_openvpn2, server.protocols_ikev2 || server.protocols_l2tp));
                 }
             }
 
@@ -171,22 +168,22 @@ namespace WelveTra
             // they were.
             if (protocol == 0)
             {
-                LocationList = LocationList1.Where(p => p.OpenVPN).ToList();
+                LocationList = AllLocationList.Where(p => p.OpenVPN).ToList();
                 LocationCB.ItemsSource = LocationList;
             }
             else if (protocol == 1)
             {
-                LocationList = LocationList1.Where(p => p.IKE).ToList();
+                LocationList = AllLocationList.Where(p => p.IKE).ToList();
                 LocationCB.ItemsSource = LocationList;
             }
             else if (protocol == 2)
             {
-                LocationList = LocationList1.Where(p => p.WireGuard).ToList();
+                LocationList = AllLocationList.Where(p => p.WireGuard).ToList();
                 LocationCB.ItemsSource = LocationList;
             }
             else if (protocol == 3)
             {
-                LocationList = LocationList1.Where(p => p.SS2).ToList();
+                LocationList = AllLocationList.Where(p => p.SS2).ToList();
                 LocationCB.ItemsSource = LocationList;
             }
 

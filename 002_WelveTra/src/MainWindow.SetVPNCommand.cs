@@ -18,7 +18,7 @@ namespace WelveTra
         /// Sends the chosen protocol to the background service over the local pipe and logs its
         /// reply. Any failure along the way, not only a connect timeout, ends in the timeout error.
         /// </summary>
-        private void SetVPNCommand2(int vpn_type)
+        private void SetVPNCommand(int vpn_type)
         {
             try
             {
@@ -54,15 +54,15 @@ namespace WelveTra
                     // Message mode lets ReadMessage take the service's whole reply as one unit.
                     pipeClient.ReadMode = PipeTransmissionMode.Message;
 
-                    byte[] _buffer = Encoding.Default.GetBytes(cmd);
-                    pipeClient.Write(_buffer, 0, _buffer.Length);
-                    byte[] _readBuf = ReadMessage(pipeClient);
-                    String line_ = UTF8Encoding.UTF8.GetString(_readBuf);
-                    log.LogWrite("VPN Type is set to " + vpn_type_string + ": result:" + line_ + "\n");
+                    byte[] buffer = Encoding.Default.GetBytes(cmd);
+                    pipeClient.Write(buffer, 0, buffer.Length);
+                    byte[] readBuf = ReadMessage(pipeClient);
+                    String line = UTF8Encoding.UTF8.GetString(readBuf);
+                    log.LogWrite("VPN Type is set to " + vpn_type_string + ": result:" + line + "\n");
 
                     // A null or non-JSON reply throws here and lands in the catch, showing the
                     // timeout error after the reply was already logged.
-                    dynamic check = JsonConvert.DeserializeObject(line_);
+                    dynamic check = JsonConvert.DeserializeObject(line);
                     if (check != null && check["code"] == 46 && check["err"] != 0)
                     {
                     }

@@ -108,8 +108,8 @@ namespace WelveTra
                     last_command_result = "";
 
                     //write bytes to the pipe
-                    byte[] messsage_bytes = System.Text.Encoding.Default.GetBytes(json);
-                    pipeClient.Write(messsage_bytes, 0, messsage_bytes.Length);
+                    byte[] message_bytes = System.Text.Encoding.Default.GetBytes(json);
+                    pipeClient.Write(message_bytes, 0, message_bytes.Length);
                     ReadMessage(pipeClient);
                 }
             });

@@ -58,13 +58,13 @@ namespace WelveTra
         private string report_problem_url = "https://vendor.example/contact-us";
         private string site_url = "https://vendor.example/products/vpn-app";
 
-        // PostInstall JSON in MainWindow.xaml.cs
+        // PostInstall JSON
         private string postInstallUrl = "https://api.vendor.example/traffic?product_code=welvetra";
         private string postInstallFile = "post_install.json";
         private string baseDir = "";
 
         public List<Location> LocationList { get; private set; } = new List<Location>();
-        public List<Location> LocationList1 { get; private set; } = new List<Location>();
+        public List<Location> AllLocationList { get; private set; } = new List<Location>();
         public List<VPNProtocol> VPNProtocolList { get; private set; } = new List<VPNProtocol>();
         public List<VPNBackupProtocol> VPNBackupProtocolList { get; private set; } = new List<VPNBackupProtocol>();
         public List<Server> ServerList { get; private set; } = new List<Server>();
@@ -186,7 +186,7 @@ namespace WelveTra
 
         private PeriodicTimer _timer;
 
-        private volatile bool abonormal_disconnect;
+        private volatile bool abnormal_disconnect;
 
         private DispatcherTimer _connectionTimer;
 
@@ -357,7 +357,7 @@ namespace WelveTra
                     {
                         App.notifyTrayIcon.ShowBalloonTip(5000, "TelteRia VPN", "Autoconnecting", ToolTipIcon.Info);
                     }
-                    AutoConnect(true, false);  // Pass 'isStartup' flag to AutoConnect
+                    AutoConnect(true, false);
                     autoconnect = false;
                 }
                 else
