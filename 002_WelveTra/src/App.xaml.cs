@@ -94,9 +94,9 @@ namespace WelveTra
                             if (Current.MainWindow != null)
                             {
                                 s_event.Reset();
-                                ((MainWindow)Current.MainWindow).Show();
-                                ((MainWindow)Current.MainWindow).WindowState = WindowState.Normal;
-                                ((MainWindow)Current.MainWindow).Activate();
+                                Current.MainWindow.Show();
+                                Current.MainWindow.WindowState = WindowState.Normal;
+                                Current.MainWindow.Activate();
                              
                             }
 
