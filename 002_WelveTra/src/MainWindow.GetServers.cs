@@ -29,7 +29,7 @@ namespace WelveTra
         private async Task<bool> SendGetServersCommandAsync(string command)
         {
             // Set to true once the service's reply has been read.
-            bool _conn = false;
+            bool conn = false;
             try
             {
                 using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", "dpvpnpipe",
@@ -43,7 +43,7 @@ namespace WelveTra
                     log.LogWrite($"Sending a command: {command}\n");
                     pipe.Write(byteCommand, 0, byteCommand.Length);
                     byte[] reply = await Task.Run(() => ReadMessage(pipe));
-                    _conn = true;
+                    conn = true;
                 }
             }
             catch (Exception e)
@@ -55,7 +55,7 @@ namespace WelveTra
                     ShowTimeoutError();
                 }));
             }
-            return _conn;
+            return conn;
         }
     }
 }

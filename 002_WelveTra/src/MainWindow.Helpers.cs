@@ -185,11 +185,11 @@ namespace WelveTra
 
             while (counter < max_trials)
             {
-                using var _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+                using var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
 
                 try
                 {
-                    using var response = await _httpClient.GetAsync("https://status.example/api/public/serverhost");
+                    using var response = await httpClient.GetAsync("https://status.example/api/public/serverhost");
                     
                     response.EnsureSuccessStatusCode();
 
@@ -232,23 +232,23 @@ namespace WelveTra
         /// </summary>
         private async Task<bool> CheckInternetConnectionPeriodicallyAsync(int max_trials = 3)
         {
-            bool _conn = false;
+            bool conn = false;
             int counter = 0;
 
             while (counter < max_trials)
             {
-                using var _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+                using var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
 
                 try
                 {
-                    using var response = await _httpClient.GetAsync("https://status.example/api/public/serverhost");
+                    using var response = await httpClient.GetAsync("https://status.example/api/public/serverhost");
 
                     response.EnsureSuccessStatusCode();
 
                     var check_connection = JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(await response.Content.ReadAsStringAsync());
                     if (check_connection!["secured"].ToString() == "1")
                     {
-                        _conn = true;
+                        conn = true;
                         log.LogWrite(String.Format("Internet connection secured, {0}", counter + 1));
 
                         break;
@@ -264,7 +264,7 @@ namespace WelveTra
                 Thread.Sleep(1000);
             }
 
-            return _conn;
+            return conn;
         }
 
         /// <summary>
@@ -280,13 +280,13 @@ namespace WelveTra
             {
                 log.LogWrite(String.Format("Checking location, {0}", counter + 1));
 
-                using var _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+                using var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
 
                 log.LogWrite(String.Format("Checking location2, {0}", counter + 1));
 
                 try
                 {
-                    using var response = await _httpClient.GetAsync("https://status.example/api/public/serverhost");
+                    using var response = await httpClient.GetAsync("https://status.example/api/public/serverhost");
 
                     response.EnsureSuccessStatusCode();
 
